@@ -36,6 +36,7 @@ public sealed class RelayService : ServiceBase
     public static string ApiKey = "USE_MANAGERID";
     public static string ClientName = "USE_MANAGERID";
     public static string AccessToken = string.Empty;
+    public static string LicenseServerUrl = "https://almevia.se";
     public static bool IsStarted = false;
     public static bool IsConnected;
     public static string AppVersion = string.Empty;
@@ -45,7 +46,7 @@ public sealed class RelayService : ServiceBase
     
     public RelayService()
     {
-        var seqsettings = "";
+        var seqsettings = "http://localhost:5341";
         Log.Logger = new LoggerConfiguration().WriteTo.Seq(seqsettings).CreateLogger();
         Serilog.Debugging.SelfLog.Enable(Console.Error);
         AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
@@ -64,7 +65,7 @@ public sealed class RelayService : ServiceBase
     {
         var jsondata = String.Empty;
         var info = string.Empty;
-        var request = (HttpWebRequest)WebRequest.Create("https://almevia.se/licens.php?code=" + facility + "&product=" + code);
+        var request = (HttpWebRequest)WebRequest.Create(LicenseServerUrl + "/licens.php?code=" + facility + "&product=" + code);
         request.AutomaticDecompression = DecompressionMethods.GZip;
         
         using (var response = (HttpWebResponse)request.GetResponse())
@@ -111,19 +112,20 @@ public sealed class RelayService : ServiceBase
             
             Console.WriteLine(connectionString);
             
-            var apiurl = xmlDoc.DocumentElement.SelectSingleNode("apiserver").ChildNodes[0].InnerText;
+            var apiurl = xmlDoc.DocumentElement.SelectSingleNode("apiserver").InnerText;
             if (apiurl == string.Empty)
             {
                 apiurl = "https://norrevan.se";
             }
             
-            var product = xmlDoc.DocumentElement.SelectSingleNode("product").ChildNodes[0].InnerText;
+            var product = xmlDoc.DocumentElement.SelectSingleNode("product").InnerText;
             if (product == string.Empty)
             {
                 product = "PERSONALITY";
             }
             
             ApiBaseUrl = apiurl + "/" + product;
+            LicenseServerUrl = xmlDoc.DocumentElement.SelectSingleNode("licensserver")?.InnerText ?? LicenseServerUrl;
             Console.WriteLine("API URL: " + ApiBaseUrl);
             
             // Henter licens
@@ -159,19 +161,7 @@ public sealed class RelayService : ServiceBase
             {
                 Console.WriteLine("Socket | " + info);
                 
-                socket = new WebSocket("" + info + "");
-                socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
-                socket.OnOpen += Client_OnOpen;
-                socket.OnMessage += officeMessageReceived;
-                socket.OnClose += Client_OnClose;
-                socket.OnError += Client_OnError;
-                socket.Log.Level = LogLevel.Debug;
-                socket.Connect();
-                
-                aTimer = new Timer(10000);
-                aTimer.Elapsed += OnTimedEvent;
-                aTimer.Interval = 10000;
-                aTimer.Enabled = true;
+                OpenRelay(info);
             }
             else
             {
@@ -186,6 +176,24 @@ public sealed class RelayService : ServiceBase
             Console.WriteLine(ex.Message + Environment.NewLine + ex.StackTrace);
             Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", "Ansluter", DeviceId, ex.Message, AppVersion);
         }
+    }
+    
+    // Opens the relay socket to the key-code address and starts the watchdog
+    private static void OpenRelay(string info)
+    {
+        socket = new WebSocket("" + info + "");
+        socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
+        socket.OnOpen += Client_OnOpen;
+        socket.OnMessage += officeMessageReceived;
+        socket.OnClose += Client_OnClose;
+        socket.OnError += Client_OnError;
+        socket.Log.Level = LogLevel.Debug;
+        socket.Connect();
+        
+        aTimer = new Timer(10000);
+        aTimer.Elapsed += OnTimedEvent;
+        aTimer.Interval = 10000;
+        aTimer.Enabled = true;
     }
     
     public static void NotifyConnected(object sender)

@@ -1,0 +1,1 @@
+CREATE TABLE licens (licens nvarchar(50) NOT NULL);

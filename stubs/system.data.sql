@@ -1,0 +1,1 @@
+INSERT INTO licens VALUES ('DEMO-0001');
