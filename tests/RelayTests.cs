@@ -5,7 +5,6 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using WebSocketSharp;
