@@ -306,7 +306,7 @@ public sealed class RelayService : ServiceBase
             Console.ForegroundColor = ConsoleColor.Green;
             Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductionData]: " + elapsed2 + "ms will send reply with Size " + System.Text.Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(message8)));
             
-            Log.Error("fel I systemet datainsamling ", "[MetrikService]", "GetProductionData", DeviceId, json, AppVersion);
+            Log.Information("Datainsamling {Myprefix} {Host} {@Managerid} {Data} {Licens} ", "[MetrikService]", "GetProductionData", DeviceId, json, AppVersion);
             return;
         }
         
