@@ -184,7 +184,7 @@ public sealed class RelayService : ServiceBase
         socket = new WebSocket("" + info + "");
         socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
         socket.OnOpen += Client_OnOpen;
-        socket.OnMessage += officeMessageReceived;
+        socket.OnMessage += Client_OnMessage;
         socket.OnClose += Client_OnClose;
         socket.OnError += Client_OnError;
         socket.Log.Level = LogLevel.Debug;
@@ -244,7 +244,7 @@ public sealed class RelayService : ServiceBase
         }
     }
     
-    private static void officeMessageReceived(object sender, MessageEventArgs e)
+    private static void Client_OnMessage(object sender, MessageEventArgs e)
     {
         var message = JsonConvert.DeserializeObject<ChatEnvelope>(e.Data);
         
@@ -348,7 +348,7 @@ public sealed class RelayService : ServiceBase
         socket.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(replyparsed)));
     }
     
-    private static void Client_OnOpen(object p, EventArgs e)
+    private static void Client_OnOpen(object sender, EventArgs e)
     {
         var eventLog = new EventLog();
         eventLog.Source = "MetrikService";
@@ -358,13 +358,13 @@ public sealed class RelayService : ServiceBase
         IsConnected = true;
     }
     
-    private static void Client_OnClose(object p, CloseEventArgs e)
+    private static void Client_OnClose(object sender, CloseEventArgs e)
     {
         Console.ForegroundColor = ConsoleColor.Red;
         Console.WriteLine("connection closed");
     }
     
-    private static void Client_OnError(object p, WebSocketSharp.ErrorEventArgs e)
+    private static void Client_OnError(object sender, WebSocketSharp.ErrorEventArgs e)
     {
         
         var eventLog = new EventLog();
