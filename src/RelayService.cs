@@ -268,7 +268,7 @@ public sealed class RelayService : ServiceBase
             replyparsed.To = fromcode;
             MessagePayload messagecom = new MessagePayload();
             messagecom.Type = messagetype;
-            json = PostRegistration();
+            json = PostProducts();
             messagecom.Data = json;
             replyparsed.message = messagecom;
             
@@ -292,7 +292,7 @@ public sealed class RelayService : ServiceBase
             message8.To = fromcode;
             MessagePayload messagecom2 = new MessagePayload();
             messagecom2.Type = messagetype;
-            json = PostHeartbeat();
+            json = PostProductionData();
             messagecom2.Data = json;
             message8.message = messagecom2;
             
@@ -374,7 +374,7 @@ public sealed class RelayService : ServiceBase
         Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", $"WebSocket error!", DeviceId, e.Message, AppVersion);
     }
     
-    public static string PostRegistration()
+    public static string PostProducts()
     {
         var client = new WebClient();
         client.Encoding = Encoding.UTF8;
@@ -394,7 +394,7 @@ public sealed class RelayService : ServiceBase
         }
     }
     
-    public static string PostHeartbeat()
+    public static string PostProductionData()
     {
         var client = new WebClient();
         client.Encoding = Encoding.UTF8;
@@ -414,7 +414,7 @@ public sealed class RelayService : ServiceBase
         }
     }
     
-    public static string PostReport(string @via, string reportdatas, string startdate, string enddate)
+    public static string PostReport(string reportname, string reportdate, string startdate, string enddate)
     {
         try
         {
@@ -424,13 +424,13 @@ public sealed class RelayService : ServiceBase
             var data = new Dictionary<string, string>
             {
             };
-            if (reportdatas == string.Empty)
+            if (reportdate == string.Empty)
             {
-                data = new Dictionary<string, string> { { "reportname", via + "(Daterange(" + reportdatas + ";" + startdate + ";" + enddate + "))" } };
+                data = new Dictionary<string, string> { { "reportname", reportname + "(Daterange(" + reportdate + ";" + startdate + ";" + enddate + "))" } };
             }
             else
             {
-                data = new Dictionary<string, string> { { "reportname", via + "(Daterange(" + reportdatas + "))" } };
+                data = new Dictionary<string, string> { { "reportname", reportname + "(Daterange(" + reportdate + "))" } };
             }
             
             client.Headers.Add("Authorization", "Bearer " + AccessToken);

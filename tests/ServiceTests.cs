@@ -28,7 +28,7 @@ public sealed class ServiceTests
         RelayService.AccessToken = string.Empty;
         RelayService.FetchAccessToken();
         Assert.Matches("^[0-9a-f]{32}$", RelayService.AccessToken);
-        Assert.Contains("\"machine\":\"P1\"", RelayService.PostHeartbeat());
+        Assert.Contains("\"machine\":\"P1\"", RelayService.PostProductionData());
     }
 
     [Fact]
