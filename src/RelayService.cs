@@ -266,11 +266,11 @@ public sealed class RelayService : ServiceBase
             replyparsed = new OutgoingEnvelope();
             replyparsed.From = tocode;
             replyparsed.To = fromcode;
-            MessagePayload messagecom = new MessagePayload();
-            messagecom.Type = messagetype;
+            MessagePayload payload = new MessagePayload();
+            payload.Type = messagetype;
             json = PostProducts();
-            messagecom.Data = json;
-            replyparsed.message = messagecom;
+            payload.Data = json;
+            replyparsed.message = payload;
             
             stopwatch.Stop();
             var elapsed = stopwatch.ElapsedMilliseconds;
@@ -287,24 +287,24 @@ public sealed class RelayService : ServiceBase
         if (messagetype == "GetProductionData")
         {
             var stopwatch = Stopwatch.StartNew();
-            OutgoingEnvelope message8 = new OutgoingEnvelope();
-            message8.From = tocode;
-            message8.To = fromcode;
-            MessagePayload messagecom2 = new MessagePayload();
-            messagecom2.Type = messagetype;
+            OutgoingEnvelope productionReply = new OutgoingEnvelope();
+            productionReply.From = tocode;
+            productionReply.To = fromcode;
+            MessagePayload payload = new MessagePayload();
+            payload.Type = messagetype;
             json = PostProductionData();
-            messagecom2.Data = json;
-            message8.message = messagecom2;
+            payload.Data = json;
+            productionReply.message = payload;
             
             stopwatch.Stop();
-            var elapsed2 = stopwatch.ElapsedMilliseconds;
+            var elapsed = stopwatch.ElapsedMilliseconds;
             
             time = DateTime.Now;
             tim = time.ToString("yyyy-MM-dd HH:mm:ss");
             
-            socket.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(message8)));
+            socket.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(productionReply)));
             Console.ForegroundColor = ConsoleColor.Green;
-            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductionData]: " + elapsed2 + "ms will send reply with Size " + System.Text.Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(message8)));
+            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductionData]: " + elapsed + "ms will send reply with Size " + System.Text.Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(productionReply)));
             
             Log.Information("Datainsamling {Myprefix} {Host} {@Managerid} {Data} {Licens} ", "[MetrikService]", "GetProductionData", DeviceId, json, AppVersion);
             return;
@@ -322,29 +322,29 @@ public sealed class RelayService : ServiceBase
             replyparsed = new OutgoingEnvelope();
             replyparsed.From = tocode;
             replyparsed.To = fromcode;
-            MessagePayload messagecom1 = new MessagePayload();
-            messagecom1.Type = messagetype;
+            MessagePayload payload = new MessagePayload();
+            payload.Type = messagetype;
             json = PostReport(reportname, reportdate, startdate, enddate);
-            messagecom1.Data = json;
-            replyparsed.message = messagecom1;
+            payload.Data = json;
+            replyparsed.message = payload;
             stopwatch.Stop();
-            var elapsed3 = stopwatch.ElapsedMilliseconds;
+            var elapsed = stopwatch.ElapsedMilliseconds;
             time = DateTime.Now;
             tim = time.ToString("yyyy-MM-dd HH:mm:ss");
             socket.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(replyparsed)));
             Console.ForegroundColor = ConsoleColor.Green;
-            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductsForTimespanList]: " + elapsed3 + "ms will send reply with Size " + System.Text.Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(replyparsed)));
+            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductsForTimespanList]: " + elapsed + "ms will send reply with Size " + System.Text.Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(replyparsed)));
             return;
         }
         
         replyparsed = new OutgoingEnvelope();
         replyparsed.From = tocode;
         replyparsed.To = fromcode;
-        MessagePayload messagecom3 = new MessagePayload();
-        messagecom3.Type = messagetype;
+        MessagePayload emptyPayload = new MessagePayload();
+        emptyPayload.Type = messagetype;
         json = "";
-        messagecom3.Data = json;
-        replyparsed.message = messagecom3;
+        emptyPayload.Data = json;
+        replyparsed.message = emptyPayload;
         socket.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(replyparsed)));
     }
     
