@@ -5,15 +5,15 @@ internal static class Program
 {
     private static void Main(string[] args)
     {
-        RelayService ms = new RelayService();
+        RelayService service = new RelayService();
         if (Environment.UserInteractive)
         {
-            ms.RunInteractive(args);
+            service.RunInteractive(args);
         }
         else
         {
             ServiceBase.Run(new ServiceBase[]
-              {ms});
+              {service});
         }
     }
 }
