@@ -181,7 +181,7 @@ public sealed class RelayService : ServiceBase
     // Opens the relay socket to the key-code address and starts the watchdog
     private static void OpenRelay(string info)
     {
-        socket = new WebSocket("" + info + "");
+        socket = new WebSocket(info);
         socket.SslConfiguration.EnabledSslProtocols = SslProtocols.Tls12;
         socket.OnOpen += Client_OnOpen;
         socket.OnMessage += Client_OnMessage;
@@ -280,7 +280,7 @@ public sealed class RelayService : ServiceBase
             
             socket.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(replyparsed)));
             Console.ForegroundColor = ConsoleColor.Green;
-            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [webClient(); ]: " + elapsed + "ms will send reply with Size "+ System.Text.Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(replyparsed)));
+            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [webClient(); ]: " + elapsed + "ms will send reply with Size "+ Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(replyparsed)));
             return;
         }
         
@@ -304,7 +304,7 @@ public sealed class RelayService : ServiceBase
             
             socket.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(productionReply)));
             Console.ForegroundColor = ConsoleColor.Green;
-            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductionData]: " + elapsed + "ms will send reply with Size " + System.Text.Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(productionReply)));
+            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductionData]: " + elapsed + "ms will send reply with Size " + Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(productionReply)));
             
             Log.Information("Datainsamling {Myprefix} {Host} {@Managerid} {Data} {Licens} ", "[MetrikService]", "GetProductionData", DeviceId, json, AppVersion);
             return;
@@ -333,7 +333,7 @@ public sealed class RelayService : ServiceBase
             tim = time.ToString("yyyy-MM-dd HH:mm:ss");
             socket.Send(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(replyparsed)));
             Console.ForegroundColor = ConsoleColor.Green;
-            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductsForTimespanList]: " + elapsed + "ms will send reply with Size " + System.Text.Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(replyparsed)));
+            Console.WriteLine("\t" + "Time: " + tim + " Time elapsed [GetProductsForTimespanList]: " + elapsed + "ms will send reply with Size " + Encoding.Unicode.GetByteCount(JsonConvert.SerializeObject(replyparsed)));
             return;
         }
         
@@ -371,7 +371,7 @@ public sealed class RelayService : ServiceBase
         eventLog.Source = "MetrikService";
         
         Console.WriteLine("websocket error " + e.Message);
-        Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", $"WebSocket error!", DeviceId, e.Message, AppVersion);
+        Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", "WebSocket error!", DeviceId, e.Message, AppVersion);
     }
     
     public static string PostProducts()
@@ -388,7 +388,7 @@ public sealed class RelayService : ServiceBase
         }
         catch (WebException e)
         {
-            Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", $"WebClient Error!", DeviceId, e.Message, AppVersion);
+            Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", "WebClient Error!", DeviceId, e.Message, AppVersion);
             FetchAccessToken();
             return null;
         }
@@ -408,7 +408,7 @@ public sealed class RelayService : ServiceBase
         }
         catch (WebException e)
         {
-            Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", $"WebClient Error 2!", DeviceId, e.Message, AppVersion);
+            Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", "WebClient Error 2!", DeviceId, e.Message, AppVersion);
             FetchAccessToken();
             return null;
         }
@@ -442,7 +442,7 @@ public sealed class RelayService : ServiceBase
             }
             catch (WebException e)
             {
-                Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", $"WebClient Error 3!", DeviceId, e.Message, AppVersion);
+                Log.Error("Fel IT-service {Myprefix} {Host} {@Managerid} {Error} {Licens} ", "[MetrikService]", "WebClient Error 3!", DeviceId, e.Message, AppVersion);
                 FetchAccessToken();
                 return null;
             }
